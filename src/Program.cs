@@ -18,29 +18,29 @@ public static class NativeTests
         // social endpoints are exercised below.
         foreach (var client in new[] { a, b })
         {
-            await client.Call("/api/account/nda", new { accepted = true });
-            await client.Call("/api/account/onboarding", new { completed = true });
-            await client.Call("/api/social/consent", new { accepted = true });
+            await client.Call("/api/account/nda", new { agreed = true });
+            await client.Call("/api/account/onboarding", new { aiAllowed = true });
+            await client.Call("/api/social/consent", new { agreed = true });
         }
 
-        if (Data.Text(await a.Call("/api/explain", new { item = "phq9", step = 0, kind = "question" }), "explanation") == "")
+        if (Data.Text(await a.Call("/api/explain", new { assessmentId = "phq9", questionIndex = 0, mode = "question" }), "explanation") == "")
             throw new Exception("No explanation");
 
         var peer = Data.Text((await b.Call("/api/social/overview"))["profile"], "id");
-        var request = await a.Call("/api/social/friends/request", new { targetId = peer, message = "原生客户端接口验收" });
+        var request = await a.Call("/api/social/friends/request", new { username = peer, note = "原生客户端接口验收" });
         var friendship = Data.Text(request["friendship"], "id");
         await b.Call($"/api/social/friends/{friendship}/action", new { action = "accept" });
         // The friendship created by the request is found by its id in A's friend list, because the
         // room id comes only from that entry.
         var friend = Data.Array(await a.Call("/api/social/friends"), "items").First(n => Data.Text(n, "id") == friendship);
         var room = Data.Text(friend, "roomId");
-        await a.Call("/api/social/messages", new { roomId = room, clientId = Guid.NewGuid().ToString(), text = "本地原生客户端测试消息", kind = "casual" });
+        await a.Call("/api/social/messages", new { roomId = room, clientMessageId = Guid.NewGuid().ToString(), text = "本地原生客户端测试消息", intent = "casual" });
         var history = await b.Call($"/api/social/rooms/{room}/messages");
         // Only the last message in B's room history is checked, so this relies on A's message
         // being the newest one in the room.
         var message = Data.Array(history, "messages").Last();
         if (Data.Text(message, "text") != "本地原生客户端测试消息") throw new Exception("Message not received");
-        await b.Call($"/api/social/messages/{Data.Text(message, "id")}/action", new { type = "reaction", emoji = "listen" });
+        await b.Call($"/api/social/messages/{Data.Text(message, "id")}/action", new { action = "reaction", reaction = "listen" });
         await b.Call($"/api/social/rooms/{room}/read", new { lastMessageId = Data.Text(message, "id") });
         await a.Logout();
         var refused = false;
