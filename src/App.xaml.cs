@@ -24,9 +24,9 @@ public partial class App : Application
             try { Task.Run(() => NativeTests.Cloud(e.Args)).GetAwaiter().GetResult(); Shutdown(0); }
             catch (Exception ex)
             {
-                // Assumes the third argument is the output path; with fewer arguments this
-                // indexing throws inside the catch.
-                File.WriteAllText(e.Args[2], ex.ToString());
+                // The third argument is the output path; without it only the exit code reports
+                // the failure.
+                if (e.Args.Length > 2) File.WriteAllText(e.Args[2], ex.ToString());
                 Shutdown(1);
             }
             return;

@@ -753,7 +753,7 @@ public class MainWindow : System.Windows.Window
 
     async System.Threading.Tasks.Task OlderMessages()
     {
-        if (roomId == null || oldestMessage == null) return;
+        if (roomId == null || string.IsNullOrEmpty(oldestMessage)) return;
         var room = roomId; int epoch = roomEpoch;
         var result = await cloud.Call("/api/social/rooms/" + room + "/messages?before=" + Uri.EscapeDataString(oldestMessage));
         if (room != roomId || epoch != roomEpoch) return;
@@ -761,7 +761,7 @@ public class MainWindow : System.Windows.Window
         // inserted ends up on top, so the oldest is first.
         foreach (var message in Data.Array(result, "messages").Reverse()) AddMessage(message, true);
         // The cursor moves to the oldest id in this batch. An empty batch makes it "", as returned
-        // by Data.Text.
+        // by Data.Text, which the guard above treats as no cursor, so loading stops there.
         oldestMessage = Data.Text(Data.Array(result, "messages").FirstOrDefault(), "id");
         status.Text = "已加载更早的消息。";
     }
