@@ -117,7 +117,8 @@ public static class Server
         {
             var friendship = friendships.FirstOrDefault(f => f.Id == (string)context.Request.RouteValues["id"]);
             if (friendship == null) return Error(404, "好友申请不存在");
-            if (friendship.To != user || friendship.Status != "pending") return Error(403, "只有收到申请的人可以处理这条申请");
+            if (friendship.To != user) return Error(403, "只有收到申请的人可以处理这条申请");
+            if (friendship.Status != "pending") return Error(409, "这条申请已经处理过了");
             var action = body.Text("action");
             if (action is not ("accept" or "reject")) return Error(400, "无效的操作");
             friendship.Status = action == "accept" ? "accepted" : "rejected";
