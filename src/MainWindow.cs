@@ -12,7 +12,7 @@ public class MainWindow : System.Windows.Window
 {
     readonly LocalCore core = new LocalCore();
     readonly LocalStore store = new LocalStore(Environment.GetEnvironmentVariable("RENTATRO_NATIVE_DATA_DIRECTORY"));
-    readonly CloudClient cloud = new CloudClient();
+    readonly CloudClient cloud = new CloudClient(Environment.GetEnvironmentVariable("RENTATRO_NATIVE_GATEWAY") is { Length: > 0 } gateway ? new Uri(gateway) : null);
     readonly System.Windows.Controls.StackPanel body = new System.Windows.Controls.StackPanel();
     readonly System.Windows.Controls.TextBlock status = new System.Windows.Controls.TextBlock();
     readonly System.Windows.Controls.ScrollViewer scroll;
