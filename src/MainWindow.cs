@@ -685,7 +685,7 @@ public class MainWindow : System.Windows.Window
     {
         if (roomId != null && !CanLeave()) return;
         roomId = id; roomEpoch++; lastMessages = null; refresh.Stop(); body.Children.Clear();
-        body.Children.Add(Row(AsyncButton("← 聊天室列表", async () => { roomId = null; roomEpoch++; refresh.Stop(); await LoadSocial(); }), AsyncButton("刷新消息", RefreshMessages)));
+        body.Children.Add(Row(AsyncButton("← 聊天室列表", LoadSocial), AsyncButton("刷新消息", RefreshMessages)));
         messages = new System.Windows.Controls.StackPanel();
         // The message area fills the window below the fixed controls, but is never shorter than
         // 260 pixels.
@@ -822,8 +822,9 @@ public class MainWindow : System.Windows.Window
 
     async System.Threading.Tasks.Task Notifications()
     {
-        if (roomId != null && !CanLeave()) return;
-        var result = await cloud.Call("/api/social/notifications");
+        // As in Friends, a response that arrives after the user navigated away is discarded.
+        if (roomId != null && !CanLeave()) return; int epoch = pageEpoch;
+        var result = await cloud.Call("/api/social/notifications"); if (epoch != pageEpoch) return;
         roomId = null; roomEpoch++; refresh.Stop(); body.Children.Clear();
         body.Children.Add(Text("通知中心", 30));
         foreach (var n in Data.Array(result, "items"))
