@@ -60,12 +60,8 @@ public class MainWindow : System.Windows.Window
         outer.Children.Add(navigation);
         navigation.Children.Add(Text("∞ 金织", 30));
         navigation.Children.Add(Note("WINDOWS 本地版 · 3.2"));
-        foreach (var item in new[] { ("✧  金织探索", "explore"), ("✳  金织心绪", "xinxu"), ("◌  金织同频", "social"), ("▤  本地历史", "history"), ("◎  云端账号", "account"), ("⚙  桌面设置", "settings") })
-        {
-            var label = item.Item1;
-            var key = item.Item2;
+        foreach (var (label, key) in new[] { ("✧  金织探索", "explore"), ("✳  金织心绪", "xinxu"), ("◌  金织同频", "social"), ("▤  本地历史", "history"), ("◎  云端账号", "account"), ("⚙  桌面设置", "settings") })
             navigation.Children.Add(Button(label, () => Navigate(key), "nav-" + key));
-        }
         navigation.Children.Add(Note("测评在本机完成\nAI 与同频按需联网\n\n你的感受，由你作答。"));
 
         var main = new System.Windows.Controls.Grid();
@@ -343,7 +339,7 @@ public class MainWindow : System.Windows.Window
         store.Write("draft:" + sessionScope + ":" + Data.Text(current, "id"), new JsonObject
         {
             ["index"] = questionIndex,
-            ["answers"] = new JsonArray(answers.Select(v => (JsonNode)JsonValue.Create(v)).ToArray()),
+            ["answers"] = new JsonArray(answers.Select(v => JsonValue.Create(v)).ToArray()),
             ["at"] = DateTimeOffset.Now.ToString("O"),
             ["fingerprint"] = Fingerprint(current),
             ["aiUsed"] = aiEnabled
@@ -380,8 +376,7 @@ public class MainWindow : System.Windows.Window
         {
             // The saved flag stops a second click from storing the same report twice in history.
             if (saved) return;
-            var user = cloud.User; var pro = user?["pro"];
-            bool professional = pro != null && Data.Flag(pro, "active");
+            bool professional = Data.Flag(cloud.User?["pro"], "active");
             // Only the compact report is stored. The questionIndex/answers draft used
             // for resume is deleted after save, so completing a test does not leave
             // an encrypted per-question answer record on disk.
