@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json.Nodes;
-using Rentatro.Native;
 
 namespace Rentatro.Native;
 
